@@ -18,5 +18,8 @@ public class BlobStorageModule : IModule
         services.Configure<FileServerConfigurations>(configuration.GetSection("FileServer"));
         // Scoped, so each scope builds its own BlobServiceClient from the connection string.
         services.AddScoped<ISharedFileAccessTokenGenerator, AzureBlobSignedUrlGenerator>();
+        services.Configure<GcpStorageConfiguration>(configuration.GetSection("GcpStorageConfiguration"));
+        services.AddScoped<IFileStorageService, GcpFileStorageService>();
+        services.AddScoped<GcpSignedUrlGenerator>();
     }
 }

@@ -1,4 +1,7 @@
+using System.Diagnostics;
+
 using Google;
+using Google.Api.Gax;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Storage.V1;
 
@@ -49,7 +52,7 @@ namespace CYVITIX.Services.Files.BlobStorage.Services
                     TokenUrl = _config.CredentialParameters.token_uri
                 });
 
-                _storageClient = StorageClient.Create(credential);
+                _storageClient = new StorageClientBuilder { Credential = credential, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
             }
             catch (Exception ex)
             {

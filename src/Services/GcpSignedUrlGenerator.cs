@@ -70,7 +70,7 @@ public class GcpSignedUrlGenerator : ISharedFileAccessTokenGenerator
     /// </summary>
     public string GenerateWriteSasUrl(string id, string tenantCode, string fileFormat, string folderName)
     {
-        var blobName = $"{tenantCode}/{id}/{id}{fileFormat}";
+        var blobName = $"{folderName}/{tenantCode}/{id}/{id}{fileFormat}";
 
         var signedUrl = _urlSigner.Sign(
             _gcpStorageConfiguration.BucketName,
