@@ -69,6 +69,7 @@ public class GcsStorageTests
         var result = _storage.ValidateBlobUrl((await WriteAsync("valid", [1])).ToString());
 
         Assert.Equal((true, "docs", "t1", "valid", ".pdf"), (result.Valid, result.FolderName, result.TenantCode, result.Id, result.FileFormat));
+        Assert.Equal("my id", _storage.ValidateBlobUrl($"https://storage.googleapis.com/{TestHost.Bucket}/docs/t1/my%20id/my%20id.pdf").Id);
         Assert.False(_storage.ValidateBlobUrl($"https://example.com/{TestHost.Bucket}/docs/t1/valid/valid.pdf").Valid);
         Assert.False(_storage.ValidateBlobUrl("https://storage.googleapis.com/other-bucket/docs/t1/valid/valid.pdf").Valid);
         Assert.False(_storage.ValidateBlobUrl($"https://storage.googleapis.com/{TestHost.Bucket}/t1/valid/valid.pdf").Valid);

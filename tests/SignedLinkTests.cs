@@ -4,6 +4,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 
+using Azure.Storage;
+using Azure.Storage.Sas;
+
 using Microsoft.Extensions.DependencyInjection;
 
 using CYVITIX.Services.Files.BlobStorage.Services;
@@ -40,6 +43,11 @@ public class SignedLinkTests
 
         Assert.Equal("https://example.com/t1/a.pdf", _azure.GenerateReadSasUrl("https://example.com/t1/a.pdf"));
         Assert.Equal((string.Empty, string.Empty), (_azure.GenerateReadSasUrl(null!), _azure.GenerateReadSasUrl(string.Empty)));
+
+        // The signature covers the blob's own name, not its escaped form in the link.
+        query = HttpUtility.ParseQueryString(new Uri(_azure.GenerateReadSasUrl("https://testaccount.blob.core.windows.net/recordings/t1/my%20id/a.pdf")).Query);
+        var expected = new BlobSasBuilder(BlobSasPermissions.Read, DateTimeOffset.Parse(query["se"]!)) { StartsOn = DateTimeOffset.Parse(query["st"]!), BlobContainerName = "recordings", BlobName = "t1/my id/a.pdf" };
+        Assert.Equal(expected.ToSasQueryParameters(new StorageSharedKeyCredential("testaccount", Convert.ToBase64String(new byte[32]))).Signature, query["sig"]);
     }
 
     [Fact]
@@ -59,6 +67,8 @@ public class SignedLinkTests
         AssertV4(link, "GET");
         Assert.Equal("https://storage.googleapis.com/other-bucket/t1/a.pdf", Gcp().GenerateReadSasUrl("https://storage.googleapis.com/other-bucket/t1/a.pdf"));
         Assert.Equal(string.Empty, Gcp().GenerateReadSasUrl($"https://storage.googleapis.com/{TestHost.Bucket}/t1/abc/abc..pdf"));
+        const string spaced = $"https://storage.googleapis.com/{TestHost.Bucket}/t1/my%20id/a.pdf";
+        Assert.StartsWith(spaced + "?", Gcp().GenerateReadSasUrl(spaced));
 
         byte[] key = [0xfb, 0xff, 0xbf, 0x01, 0x02];
         var cdnLink = Gcp(

@@ -220,7 +220,7 @@ namespace CYVITIX.Services.Files.BlobStorage.Services
             if (Uri.TryCreate(blobUrl, UriKind.Absolute, out var uri))
             {
                 var host = uri.Host; // e.g., storage.googleapis.com
-                var segments = uri.Segments; // e.g., /{bucketName}/{folderName}/{tenantCode}/{id}/{id}.ext
+                var segments = Array.ConvertAll(uri.Segments, Uri.UnescapeDataString); // e.g., /{bucketName}/{folderName}/{tenantCode}/{id}/{id}.ext
 
                 if (host == "storage.googleapis.com" &&
                     segments.Length == 6 &&

@@ -159,7 +159,7 @@ public class GcpSignedUrlGenerator : ISharedFileAccessTokenGenerator
 
             if (string.IsNullOrEmpty(_gcpStorageConfiguration.SignedKeyName) && string.IsNullOrEmpty(_gcpStorageConfiguration.SignedBase64Key))
             {
-                var signedUrl = _urlSigner.Sign(_gcpStorageConfiguration.BucketName, blobName, validFor, HttpMethod.Get);
+                var signedUrl = _urlSigner.Sign(_gcpStorageConfiguration.BucketName, Uri.UnescapeDataString(blobName), validFor, HttpMethod.Get);
 
                 _logger.LogDebug("Successfully generated signed URL for blob: {BlobName}", blobName);
 
