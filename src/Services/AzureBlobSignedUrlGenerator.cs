@@ -18,13 +18,13 @@ public class AzureBlobSignedUrlGenerator : ISharedFileAccessTokenGenerator
         _blobServiceClient = new BlobServiceClient(_azureStorageConfiguration.ConnectionString);
     }
 
-    public string GenerateWriteSasUrl(string id, string tenentCode, string fileFormat, string folderName)
+    public string GenerateWriteSasUrl(string id, string tenantCode, string fileFormat, string folderName)
     {
         var accountName = _blobServiceClient.AccountName;
         var accountKey = _azureStorageConfiguration.GetAccountKey();
         // Example: tenant "t1", id "abc", format ".pdf" gives "t1/abc/abc.pdf" inside the
         // container named by folderName.
-        var blobName = $"{tenentCode}/{id}/{id}{fileFormat}";
+        var blobName = $"{tenantCode}/{id}/{id}{fileFormat}";
 
         var sasBuilder = new BlobSasBuilder
         {
