@@ -122,7 +122,7 @@ public class AzureBlobSignedUrlGenerator : ISharedFileAccessTokenGenerator
         // Path format: /container-name/blob-name (blob path may contain slashes)
         var pathSegments = uri.Segments;
         // Segments keep their trailing slashes, so joining from index 2 rebuilds "t1/a.pdf".
-        return Uri.UnescapeDataString(string.Join(string.Empty, pathSegments.Skip(2).ToArray()));
+        return Uri.UnescapeDataString(string.Join(string.Empty, pathSegments.Skip(2)));
     }
 
     private bool IsAzureBlobUrl(Uri uri)

@@ -143,9 +143,7 @@ namespace CYVITIX.Services.Files.BlobStorage.Services
 
             var uri = new Uri(_config.GetBucketBaseUrl() + "/" + blobName);
 
-            var writeStream = new BlobWriteStream(gcsBlobStream, uri, null);
-
-            return Task.FromResult(writeStream);
+            return Task.FromResult(new BlobWriteStream(gcsBlobStream, uri, null));
         }
 
         /// <summary>
@@ -226,9 +224,9 @@ namespace CYVITIX.Services.Files.BlobStorage.Services
                     segments.Length == 6 &&
                     segments[1].TrimEnd('/') == _config.BucketName)
                 {
-                    var folderName = new string(segments[2].AsSpan()[..^1]); // Remove "/"
-                    var tenantCode = new string(segments[3].AsSpan()[..^1]); // Remove "/"
-                    var id = new string(segments[4].AsSpan()[..^1]); // Remove "/"
+                    var folderName = segments[2][..^1]; // Remove "/"
+                    var tenantCode = segments[3][..^1]; // Remove "/"
+                    var id = segments[4][..^1]; // Remove "/"
                     var fileName = segments[5]; // {id}.ext
 
                     // Ensure the file name matches the expected format

@@ -72,13 +72,11 @@ public class GcpSignedUrlGenerator : ISharedFileAccessTokenGenerator
     {
         var blobName = $"{folderName}/{tenantCode}/{id}/{id}{fileFormat}";
 
-        var signedUrl = _urlSigner.Sign(
+        return _urlSigner.Sign(
             _gcpStorageConfiguration.BucketName,
             blobName,
             TimeSpan.FromHours(_gcpStorageConfiguration.SignedUrlValidHours),
             HttpMethod.Put);
-
-        return signedUrl;
     }
 
     public string Sign(string baseUrl, string keyName, string base64Key, string objectPath, TimeSpan duration)
@@ -115,9 +113,7 @@ public class GcpSignedUrlGenerator : ISharedFileAccessTokenGenerator
             .Replace('/', '_')
             .TrimEnd('=');
 
-        var signedUrl = $"{stringToSign}&Signature={signature}";
-
-        return signedUrl;
+        return $"{stringToSign}&Signature={signature}";
     }
 
     public string GenerateReadSasUrl(string url)
